@@ -195,7 +195,7 @@ namespace System.Data.OleDb
                 for (int i = 0; i < columns.Count; i++)
                 {
                     // Values go to the header column of the same name; an empty value stays blank.
-                    int index = header.FindIndex(cell => cell.ToString() == columns[i].Groups[1].Value);
+                    int index = header.FindIndex(headerCell => headerCell.ToString() == columns[i].Groups[1].Value);
                     string value = values[i].Groups[1].Value.Replace("''", "'");
                     string type = types != null ? types[index] : "STRING";
                     if (value.Length == 0)
