@@ -58,10 +58,10 @@ namespace System.Data.OleDb
     {
         private ConnectionState state = ConnectionState.Closed;
         private IWorkbook workbook;
+        private ICellStyle dateStyle;
 
         /// <summary>Column types of the sheets that CREATE TABLE added, by sheet name.</summary>
         internal readonly Dictionary<string, string[]> ColumnTypes = new Dictionary<string, string[]>();
-        internal ICellStyle DateStyle;
         internal bool Changed;
 
         public OleDbConnection() { }
@@ -85,6 +85,7 @@ namespace System.Data.OleDb
                 }
             }
             workbook = null;
+            dateStyle = null;
             Changed = false;
             state = ConnectionState.Closed;
         }
@@ -96,20 +97,32 @@ namespace System.Data.OleDb
         {
             if (workbook == null)
             {
-                bool xls = DataSource.EndsWith(".xls", StringComparison.OrdinalIgnoreCase);
-                if (create && !File.Exists(DataSource))
+                string fileName = DataSource;
+                bool xls = fileName.EndsWith(".xls", StringComparison.OrdinalIgnoreCase);
+                if (create && !File.Exists(fileName))
                 {
                     workbook = xls ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
                 }
                 else
                 {
-                    MemoryStream stream = new MemoryStream(File.ReadAllBytes(DataSource));
+                    MemoryStream stream = new MemoryStream(File.ReadAllBytes(fileName));
                     workbook = xls ? (IWorkbook)new HSSFWorkbook(stream) : new XSSFWorkbook(stream);
                 }
-                DateStyle = workbook.CreateCellStyle();
-                DateStyle.DataFormat = workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
             }
             return workbook;
+        }
+
+        /// <summary>
+        /// The date format of DATETIME cells, added to the workbook when the first date is written.
+        /// </summary>
+        internal ICellStyle DateStyle()
+        {
+            if (dateStyle == null)
+            {
+                dateStyle = workbook.CreateCellStyle();
+                dateStyle.DataFormat = workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
+            }
+            return dateStyle;
         }
 
         /// <summary>
@@ -210,7 +223,7 @@ namespace System.Data.OleDb
                     else if (type == "DATETIME")
                     {
                         cell.SetCellValue(DateTime.Parse(value, CultureInfo.CurrentCulture));
-                        cell.CellStyle = ExcelConnection.DateStyle;
+                        cell.CellStyle = ExcelConnection.DateStyle();
                     }
                     else
                     {
