@@ -126,7 +126,8 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// Lists each worksheet as "Name$" in a TABLE_NAME column.
+        /// Lists each worksheet as "Name$" in a TABLE_NAME column, quoted as "'My Name$'" when the
+        /// name has a space, as the driver does.
         /// </summary>
         public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
         {
@@ -135,7 +136,8 @@ namespace System.Data.OleDb
             IWorkbook book = Workbook(false);
             for (int i = 0; i < book.NumberOfSheets; i++)
             {
-                table.Rows.Add(book.GetSheetName(i) + "$");
+                string name = book.GetSheetName(i) + "$";
+                table.Rows.Add(name.Contains(" ") ? "'" + name + "'" : name);
             }
             return table;
         }
@@ -146,16 +148,16 @@ namespace System.Data.OleDb
     }
 
     /// <summary>
-    /// Runs SELECT * FROM [Name$], CREATE TABLE [Name] ([Col] TYPE,...) and
-    /// INSERT INTO [Name$]([Col],...)VALUES ('v',...) on the connection's workbook.
+    /// Runs SELECT * FROM [Name$] (or ['Name$']), CREATE TABLE [Name] ([Col] TYPE,...) and
+    /// INSERT INTO [Name$]([Col],...)VALUES ('v' or NULL,...) on the connection's workbook.
     /// </summary>
     public class OleDbCommand : DbCommand
     {
-        private static readonly Regex Select = new Regex(@"^SELECT \* FROM \[(.*)\$\]$", RegexOptions.Singleline);
+        private static readonly Regex Select = new Regex(@"^SELECT \* FROM \['?(.*)\$'?\]$", RegexOptions.Singleline);
         private static readonly Regex Create = new Regex(@"^CREATE TABLE \[(.*?)\] \((.*)\)$", RegexOptions.Singleline);
         private static readonly Regex Insert = new Regex(@"^INSERT INTO \[(.*?)\$\]\((.*?)\)VALUES \((.*)\)$", RegexOptions.Singleline);
         private static readonly Regex Column = new Regex(@"\[([^\]]*)\](?: (\w+))?");
-        private static readonly Regex Value = new Regex(@"'((?:[^']|'')*)'");
+        private static readonly Regex Value = new Regex(@"'((?:[^']|'')*)'|NULL");
 
         public OleDbCommand() { }
         public OleDbCommand(string commandText, OleDbConnection connection)
@@ -207,11 +209,12 @@ namespace System.Data.OleDb
                 MatchCollection values = Value.Matches(insert.Groups[3].Value);
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    // Values go to the header column of the same name; an empty value stays blank.
+                    // Values go to the header column of the same name; NULL and empty text stay blank,
+                    // while an empty NUMBER or DATETIME value fails to parse, a type mismatch.
                     int index = header.FindIndex(headerCell => headerCell.ToString() == columns[i].Groups[1].Value);
                     string value = values[i].Groups[1].Value.Replace("''", "'");
                     string type = types != null ? types[index] : "STRING";
-                    if (value.Length == 0)
+                    if (!values[i].Groups[1].Success || (value.Length == 0 && type == "STRING"))
                     {
                         continue;
                     }
