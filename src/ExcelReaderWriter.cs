@@ -96,8 +96,10 @@ namespace SFMS_Reconciliation
                     // Connect the command to the data adapter
                     dataAdapter.SelectCommand = cmd;
 
-                    // Create new data table with sheet name, dropping the trailing $
-                    DataTable dataTable = new DataTable(sheetName.Remove(sheetName.Length - 1, 1));
+                    // Create new data table with sheet name, dropping the quotes the driver puts
+                    // round names with a space, and the trailing $
+                    string tableName = sheetName.Trim('\'');
+                    DataTable dataTable = new DataTable(tableName.Remove(tableName.Length - 1, 1));
 
                     // Fill the data table with excel sheet content
                     dataAdapter.Fill(dataTable);
@@ -273,8 +275,8 @@ namespace SFMS_Reconciliation
             foreach (DataColumn col in dataTable.Columns)
             {
                 // Every value is sent as a quoted literal with single quotes doubled, so O'Brien
-                // becomes 'O''Brien'; DBNull becomes an empty string, not NULL.
-                sqlCmd.AppendFormat("'{0}',", dataTable.Rows[rowIndex][col].ToString().Replace("'", "''"));
+                // becomes 'O''Brien'; DBNull becomes NULL, which NUMBER and DATETIME columns take.
+                sqlCmd.AppendFormat(dataTable.Rows[rowIndex].IsNull(col) ? "NULL," : "'{0}',", dataTable.Rows[rowIndex][col].ToString().Replace("'", "''"));
             }
             sqlCmd = sqlCmd.Replace(',', ')', sqlCmd.ToString().LastIndexOf(','), 1);
 

@@ -101,6 +101,7 @@ namespace SFMS_Reconciliation.Tests
             table.Columns.Add("When", typeof(DateTime));
             table.Columns.Add("Note");
             table.Rows.Add(7, "O'Brien, Pat", new DateTime(2024, 5, 6, 7, 8, 9), DBNull.Value);
+            table.Rows.Add(null, "Kim", null, null);
 
             ExcelReaderWriter.ExportToExcel(dataSet, ConnectionString, fileName, true);
 
@@ -116,6 +117,10 @@ namespace SFMS_Reconciliation.Tests
             Assert.True(DateUtil.IsCellDateFormatted(row.GetCell(2)));
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), row.GetCell(2).DateCellValue);
             Assert.True(row.GetCell(3) == null || row.GetCell(3).CellType == CellType.Blank);
+            row = sheet.GetRow(2);
+            Assert.Equal("Kim", row.GetCell(1).StringCellValue);
+            Assert.Null(row.GetCell(0));
+            Assert.Null(row.GetCell(2));
         }
 
         [Fact]
