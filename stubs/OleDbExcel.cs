@@ -91,6 +91,18 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
+        /// Disposing closes, so rows written before a failed command are kept, as with the driver.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Close();
+            }
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// The workbook of the file; a missing file throws, or starts a new workbook when create is set.
         /// </summary>
         internal IWorkbook Workbook(bool create)
