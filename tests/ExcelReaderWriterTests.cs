@@ -9,7 +9,7 @@ using Xunit;
 namespace SFMS_Reconciliation.Tests
 {
     /// <summary>
-    /// The import and export jobs of ExcelReaderWriter, on .xlsx files read and written with NPOI.
+    /// Import and export through ExcelReaderWriter, on .xlsx files read and written with NPOI.
     /// </summary>
     public class ExcelReaderWriterTests
     {
